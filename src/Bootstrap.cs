@@ -115,6 +115,17 @@ public class Bootstrap : MonoBehaviour
         gc.livesText   = lives;
         gc.lineText    = line;
 
+        // Эпохи ведёт EraManager сцены (если есть); он же возвращает раннера на старт эпохи.
+        gc.eraManager = FindObjectOfType<EraManager>();
+        if (gc.eraManager) gc.eraManager.runnerToTeleport = runner;
+
+        // Визуалам эпох — камера и земля этой сцены
+        if (EraVisualsController.Instance != null)
+        {
+            EraVisualsController.Instance.cameraFollow   = camFollow;
+            EraVisualsController.Instance.groundRenderer = ground.GetComponent<Renderer>();
+        }
+
         // ---------- LaneInput ----------
         var inputGo = new GameObject("SwipeLaneInput");
         var input   = inputGo.AddComponent<SwipeLaneInput>();
