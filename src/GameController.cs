@@ -883,7 +883,7 @@ public class GameController : MonoBehaviour
         }
 
         // Иначе — ищем ворота текущего вопроса и берём самую последнюю пройденную букву
-        int targetLetterIdx = Mathf.Max(0, pos - 1);
+        int targetLetterIdx = pos - 1;
         int bestIdx = -1;
 
         for (int i = 0; i < gateQuestionMap.Count; i++)
