@@ -160,13 +160,7 @@ public class AudioManager : MonoBehaviour
     {
         if (time < 0f) time = duckTime;
 
-        // If we’re in the middle of a crossfade, abort it so we can safely adjust volume
-        if (crossfadeCorr != null)
-        {
-            StopCoroutine(crossfadeCorr);
-            crossfadeCorr = null;
-        }
-
+        // A running crossfade is left to finish: its fade-in re-reads the ducked target.
         // Stop prior ducking coroutine
         if (duckCorr != null) StopCoroutine(duckCorr);
         duckCorr = StartCoroutine(DuckCoroutine(duck, time));
