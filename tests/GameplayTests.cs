@@ -232,6 +232,26 @@ public class GameplayTests : GameTest
     }
 
     [Fact]
+    public void EraManagerClampsStartIndicesAndAdvancingPastTheLastEraEndsTheGame()
+    {
+        StartScene01();
+        var manager = gc.eraManager;
+        manager.StartEra(-3);
+        Wait(1f);
+        Assert.Equal(0, manager.currentEraIndex);
+        manager.StartEra(99);
+        Wait(1f);
+        Assert.Equal(1, manager.currentEraIndex);
+
+        bool allCompleted = false;
+        manager.OnAllErasCompleted += () => allCompleted = true;
+        manager.AdvanceToNextEra();
+        Assert.True(allCompleted);
+        Assert.Null(manager.CurrentEra());
+        Assert.Equal("Вы прошли игру! Поздравляем!", Text("Line"));
+    }
+
+    [Fact]
     public void TeleportReturnsToTheLastPassedGateTwicePerQuestion()
     {
         StartScene01();

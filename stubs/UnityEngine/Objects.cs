@@ -39,7 +39,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
         {
             if (original is Material m) return (T)(Object)new Material(m);
-            if (original is ScriptableObject so) return (T)(Object)Cloner.CloneAsset(so);
             if (original is GameObject go) return (T)(Object)Cloner.Clone(go, parent, worldPositionStays).clone;
             if (original is Component c)
             {
@@ -138,7 +137,7 @@ namespace UnityEngine
         }
     }
 
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Sphere, Capsule, Cube, Plane }
 
     public class Component : Object
     {
@@ -434,14 +433,6 @@ namespace UnityEngine
             c.gameObjectField = go;
             c.enabled = src.enabled;
             return c;
-        }
-
-        internal static ScriptableObject CloneAsset(ScriptableObject src)
-        {
-            var copy = (ScriptableObject)Activator.CreateInstance(src.GetType());
-            CopyFields(src, copy, new Dictionary<Object, Object>());
-            copy.name = src.name + "(Clone)";
-            return copy;
         }
 
         static void CopyFields(object src, object dst, Dictionary<Object, Object> map)

@@ -32,7 +32,7 @@ namespace UnityEngine
         }
     }
 
-    public enum KeyCode { None, Space, Return, Escape, A, D, S, W, LeftArrow, RightArrow, UpArrow, DownArrow }
+    public enum KeyCode { None, Space, Return, A, D, LeftArrow, RightArrow }
 
     public static class Input
     {
@@ -107,7 +107,7 @@ namespace UnityEngine
             Engine.FindAll<Camera>().FirstOrDefault(c => c.enabled && c.gameObject.tag == "MainCamera");
     }
 
-    public enum LightType { Spot, Directional, Point }
+    public enum LightType { Directional, Point }
 
     public class Light : Behaviour
     {

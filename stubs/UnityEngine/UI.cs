@@ -1,12 +1,10 @@
 // Stand-in for Unity's UI packages (UnityEngine.UI, TextMeshPro, UnityEvents), written for this
 // project: not Unity's code. Components hold the state the scripts set; nothing is drawn.
-using System;
-using System.Collections.Generic;
 using UnityEngine;
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay }
 
     [RequireComponent(typeof(RectTransform))]
     public class Canvas : Behaviour
@@ -47,24 +45,21 @@ namespace UnityEngine.UI
 
 namespace UnityEngine.Events
 {
+    // Listeners wired in the inspector are not modelled; no scene here wires any.
     public class UnityEvent
     {
-        readonly List<Action> listeners = new List<Action>();
-        public void AddListener(Action call) => listeners.Add(call);
-        public void Invoke() { foreach (var l in listeners.ToArray()) l(); }
+        public void Invoke() { }
     }
 
     public class UnityEvent<T0, T1>
     {
-        readonly List<Action<T0, T1>> listeners = new List<Action<T0, T1>>();
-        public void AddListener(Action<T0, T1> call) => listeners.Add(call);
-        public void Invoke(T0 a, T1 b) { foreach (var l in listeners.ToArray()) l(a, b); }
+        public void Invoke(T0 a, T1 b) { }
     }
 }
 
 namespace TMPro
 {
-    public enum TextAlignmentOptions { TopLeft, Top, Left, Center }
+    public enum TextAlignmentOptions { Center }
 
     public class TMP_Text : UnityEngine.UI.Graphic
     {
