@@ -48,7 +48,6 @@ namespace UnityEngine
             throw new ArgumentException("Instantiate: unsupported object " + original);
         }
 
-        public override string ToString() => name;
     }
 
     public class ScriptableObject : Object
