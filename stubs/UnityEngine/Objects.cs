@@ -40,11 +40,7 @@ namespace UnityEngine
         {
             if (original is Material m) return (T)(Object)new Material(m);
             if (original is GameObject go) return (T)(Object)Cloner.Clone(go, parent, worldPositionStays).clone;
-            if (original is Component c)
-            {
-                var (clone, map) = Cloner.Clone(c.gameObject, parent, worldPositionStays);
-                return (T)map[c];
-            }
+            if (original is Component c) return (T)Cloner.Clone(c.gameObject, parent, worldPositionStays).map[c];
             throw new ArgumentException("Instantiate: unsupported object " + original);
         }
 
