@@ -40,6 +40,8 @@ public static class Scenes
                 }
             });
         }
+        // The first page speaks two lines, so a skip during its first line shows on screen.
+        timeline.pages[0].voiceLines.Add(new PrologueTimelineController.VoiceLine { clip = EraData.Clip("prologue_voice_1b", 2f) });
         timeline.sceneToLoad = "MainMenu";
     }
 

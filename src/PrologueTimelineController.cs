@@ -94,6 +94,7 @@ public class PrologueTimelineController : MonoBehaviour
     /// press.
     /// </summary>
     private Coroutine timelineCorr = null;
+    private Coroutine pageCorr = null; // the PlayPage that the chain waits on
     private Coroutine skipEnableCorr = null;
     private int currentVoiceIndex = -1; // which voice within page is playing
     private AudioSource fallbackVoiceSource = null;
@@ -167,12 +168,15 @@ public class PrologueTimelineController : MonoBehaviour
             // Stop voices NOW so skip feels immediate
             StopAllVoices();
 
+            // Stopping timelineCorr does not stop the PlayPage it started, so that page ends here
+            if (pageCorr != null) StopCoroutine(pageCorr);
+
             if (cur != null && cur.panel != null)
             {
                 // play out transition immediately
                 PlayPanelOut(cur);
 
-                // Stop current Prologue coroutine (the PlayPage) so it does not continue waiting
+                // Stop the chain that waited on the PlayPage
                 if (timelineCorr != null)
                 {
                     StopCoroutine(timelineCorr);
@@ -224,7 +228,7 @@ public class PrologueTimelineController : MonoBehaviour
         // continue running from pageIndex
         while (pageIndex < pages.Count && timelineRunning)
         {
-            yield return StartCoroutine(PlayPage(pages[pageIndex]));
+            yield return pageCorr = StartCoroutine(PlayPage(pages[pageIndex]));
             pageIndex++;
         }
 
@@ -271,7 +275,7 @@ public class PrologueTimelineController : MonoBehaviour
     {
         while (pageIndex < pages.Count && timelineRunning)
         {
-            yield return StartCoroutine(PlayPage(pages[pageIndex]));
+            yield return pageCorr = StartCoroutine(PlayPage(pages[pageIndex]));
             pageIndex++;
         }
 
@@ -319,6 +323,7 @@ public class PrologueTimelineController : MonoBehaviour
             var other = pages[i];
             if (other == null || other.panel == null) continue;
             if (other == page) continue;
+            if (!other.panel.activeSelf) continue; // never shown, or already hidden
             // hide other pages with transition so they don't overlap
             PlayPanelOut(other);
         }

@@ -168,7 +168,10 @@ public class MenuAndPrologueTests : GameTest
         Assert.True(voice.isPlaying);
         Assert.Equal("prologue_voice_1", voice.clip.name);
 
-        Wait(3.5f);
+        Wait(2.5f);
+        Assert.Equal("prologue_voice_1b", voice.clip.name);
+
+        Wait(3f);
         Assert.Equal(new[] { false, true, false }, Shown(timeline));
         Assert.Equal("prologue_voice_2", voice.clip.name);
         Assert.Equal(Vector2.zero, timeline.pages[1].panel.GetComponent<RectTransform>().anchoredPosition);
@@ -195,7 +198,11 @@ public class MenuAndPrologueTests : GameTest
     static GameObject Panel(string name, GameObject canvas)
     {
         var go = new GameObject(name);
-        go.AddComponent<RectTransform>().SetParent(canvas.transform, false);
+        var rt = go.AddComponent<RectTransform>();
+        rt.SetParent(canvas.transform, false);
+        rt.anchorMin = Vector2.zero; // stretched over the canvas, as a page is
+        rt.anchorMax = Vector2.one;
+        rt.sizeDelta = Vector2.zero;
         return go;
     }
 
@@ -244,6 +251,58 @@ public class MenuAndPrologueTests : GameTest
         Wait(3f); // 0.6 s in + 1 s forced + 0.6 s out
         Assert.Equal(new[] { false, true }, Shown(timeline));
         Assert.False(timeline.GetComponent<AudioSource>().isPlaying);
+    }
+
+    static List<Voice> TwoVoices(string name) =>
+        new List<Voice> { Voices(name + "1", 2f)[0], Voices(name + "2", 2f)[0] };
+
+    // The clip of the voice that plays this frame, or null.
+    static string Heard(PrologueTimelineController t)
+    {
+        var voice = t.GetComponent<AudioSource>();
+        return voice.isPlaying ? voice.clip.name : null;
+    }
+
+    [Fact]
+    public void PagesWithDefaultSlidesRestOnScreenWhileTheirVoicePlays()
+    {
+        TimelineScene(false, new Page { voiceLines = Voices("p0", 2f) }, new Page { voiceLines = Voices("p1", 2f) },
+                      new Page { voiceLines = Voices("p2", 2f) });
+        var timeline = Find<PrologueTimelineController>();
+        var seen = new HashSet<string>();
+
+        for (int i = 0; i < 900 && Driver.SceneName == "Timeline"; i++)
+        {
+            Driver.Frame(Dt);
+            string clip = Driver.SceneName == "Timeline" ? Heard(timeline) : null;
+            if (clip == null || !seen.Add(clip)) continue;
+            Wait(0.5f);
+            Assert.Equal(Vector2.zero, timeline.pages[clip[1] - '0'].panel.GetComponent<RectTransform>().anchoredPosition);
+        }
+
+        Assert.Equal(new[] { "p0", "p1", "p2" }, seen.OrderBy(c => c));
+        Assert.Equal("MainMenu", Driver.SceneName);
+    }
+
+    [Fact]
+    public void SkippingATwoLinePageEndsItsVoicesThereAndTheNextPageSpeaks()
+    {
+        TimelineScene(false, new Page { voiceLines = TwoVoices("a") }, new Page { voiceLines = TwoVoices("b") });
+        var timeline = Find<PrologueTimelineController>();
+        Wait(1f);
+        Assert.Equal("a1", Heard(timeline));
+
+        Key(KeyCode.Space);
+        var heard = new List<string>();
+        for (int i = 0; i < 600 && Driver.SceneName == "Timeline"; i++)
+        {
+            string clip = Heard(timeline);
+            if (clip != null && (heard.Count == 0 || heard[heard.Count - 1] != clip)) heard.Add(clip);
+            Driver.Frame(Dt);
+        }
+
+        Assert.Equal(new[] { "b1", "b2" }, heard);
+        Assert.Equal("MainMenu", Driver.SceneName);
     }
 
     [Fact]
