@@ -41,6 +41,7 @@ public class LevelLoader : MonoBehaviour
     /// </summary>
     public void LoadLevel(string sceneName, System.Action optionalOnAfterLoad = null)
     {
+        DontDestroyOnLoad(gameObject); // the coroutine goes on in the loaded scene
         StartCoroutine(LoadLevelCoroutine(sceneName, optionalOnAfterLoad));
     }
 

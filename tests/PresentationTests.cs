@@ -214,11 +214,13 @@ public class PresentationTests : GameTest
         Driver.Start("MainMenu");
         Driver.Frame(Dt);
 
-        Find<LevelLoader>().LoadLevel("Scene01");
+        var calledIn = new System.Collections.Generic.List<string>();
+        Find<LevelLoader>().LoadLevel("Scene01", () => calledIn.Add(Driver.SceneName));
         Wait(0.1f);
         Assert.Equal("Scene01", Driver.SceneName);
 
         Wait(1.5f);
+        Assert.Equal(new[] { "Scene01" }, calledIn);
         Assert.Equal(0f, ScreenFader.Instance.fadeCanvasGroup.alpha);
     }
 

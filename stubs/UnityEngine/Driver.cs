@@ -132,7 +132,7 @@ namespace UnityEngine.SceneManagement
             pendingName = null;
             pendingOp = null;
 
-            Engine.DestroyAll();
+            Engine.DestroyAll(keepMarked: true);
             activeName = name;
             int first = Engine.objects.Count;
             Engine.Loading = true;

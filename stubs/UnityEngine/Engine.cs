@@ -246,11 +246,12 @@ namespace UnityEngine
             SceneManagement.SceneManager.SwitchIfPending();
         }
 
-        internal static void DestroyAll()
+        // A scene load (keepMarked) spares the roots marked DontDestroyOnLoad, with their coroutines.
+        internal static void DestroyAll(bool keepMarked = false)
         {
-            foreach (var go in objects.Where(g => g.transform.parent == null).ToList()) DestroyNow(go);
-            objects.Clear();
-            coroutines.Clear();
+            foreach (var go in objects.Where(g => g.transform.parent == null && !(keepMarked && g.keptOnLoad)).ToList()) DestroyNow(go);
+            objects.RemoveAll(g => g.destroyed);
+            coroutines.RemoveAll(c => c.owner.destroyed);
             destroyQueue.Clear();
         }
 

@@ -34,6 +34,13 @@ namespace UnityEngine
 
         public static T FindObjectOfType<T>() where T : Object => Engine.FindAll<T>().FirstOrDefault();
 
+        // A root object so marked, with its children, outlives single-mode scene loads.
+        public static void DontDestroyOnLoad(Object target)
+        {
+            var go = target as GameObject ?? (target as Component)?.gameObject;
+            if (go != null) go.keptOnLoad = true;
+        }
+
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, false);
 
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
@@ -54,6 +61,7 @@ namespace UnityEngine
     public sealed class GameObject : Object
     {
         internal readonly List<Component> components = new List<Component>();
+        internal bool keptOnLoad;
         bool activeSelfField = true;
         string tagField = "Untagged";
 
