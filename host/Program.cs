@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using UnityEngine;
+using UnityEngine.UI;
 using TMPro;
 
 /// <summary>
@@ -103,6 +104,16 @@ public static class Program
                 sb.AppendLine($"  [{panel.name}]");
         if (ScreenFader.Instance != null && ScreenFader.Instance.fadeCanvasGroup != null)
             sb.AppendLine($"  fader alpha {ScreenFader.Instance.fadeCanvasGroup.alpha:F2}");
+        var flash = Driver.FindAll<FadeSimple>().Select(f => f.GetComponent<Image>()).FirstOrDefault();
+        if (flash != null && flash.color.a > 0f) sb.AppendLine($"  flash alpha {flash.color.a:F2}");
+        var visuals = Driver.FindAll<EraVisualsController>().FirstOrDefault();
+        if (visuals != null)
+        {
+            var bg = visuals.uiBackgroundImage != null ? visuals.uiBackgroundImage.sprite : null;
+            var ground = visuals.groundRenderer != null ? visuals.groundRenderer.sharedMaterial : null;
+            sb.AppendLine($"  visuals bg {(bg != null ? bg.name : "-")}  ground {(ground != null ? ground.color.ToString() : "-")}" +
+                          $"  ambient {RenderSettings.ambientLight}  camera {(visuals.cameraFollow != null ? visuals.cameraFollow.offset.ToString() : "-")}");
+        }
 
         var runner = Driver.FindAll<PlayerLaneRunner>().FirstOrDefault();
         if (runner != null)
