@@ -102,8 +102,13 @@ public static class Program
         foreach (var prologue in Driver.FindAll<PrologueController>())
             foreach (var panel in prologue.panels.Where(p => p.activeSelf))
                 sb.AppendLine($"  [{panel.name}]");
-        if (ScreenFader.Instance != null && ScreenFader.Instance.fadeCanvasGroup != null)
-            sb.AppendLine($"  fader alpha {ScreenFader.Instance.fadeCanvasGroup.alpha:F2}");
+        var fader = ScreenFader.Instance;
+        if (fader != null && fader.fadeCanvasGroup != null)
+        {
+            // A disabled canvas or an inactive image shows nothing, whatever the alpha.
+            bool off = (fader.fadeCanvas != null && !fader.fadeCanvas.enabled) || (fader.fadeImage != null && !fader.fadeImage.gameObject.activeInHierarchy);
+            sb.AppendLine($"  fader alpha {fader.fadeCanvasGroup.alpha:F2}{(off ? " (off)" : "")}");
+        }
         var flash = Driver.FindAll<FadeSimple>().Select(f => f.GetComponent<Image>()).FirstOrDefault();
         if (flash != null && flash.color.a > 0f) sb.AppendLine($"  flash alpha {flash.color.a:F2}");
         var visuals = Driver.FindAll<EraVisualsController>().FirstOrDefault();

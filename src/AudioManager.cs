@@ -68,6 +68,7 @@ public class AudioManager : MonoBehaviour
         // if same clip already playing, just ensure loop state & volume
         if (musicSource.clip == clip && musicSource.isPlaying)
         {
+            if (crossfadeCorr != null) { StopCoroutine(crossfadeCorr); crossfadeCorr = null; }
             SetMusicLoop(loop);
             musicSource.volume = EffectiveTargetVolume();
             return;
@@ -88,9 +89,9 @@ public class AudioManager : MonoBehaviour
             crossfadeCorr = null;
         }
 
-        // This fade is not tracked. A later PlayMusic during it runs alongside, and the callback
-        // can still stop and clear the new clip.
-        StartCoroutine(FadeMusic(0f, fadeTime, () => { musicSource.Stop(); musicSource.clip = null; }));
+        // Tracked like a crossfade, so a later PlayMusic stops it before its callback can clear the
+        // new clip.
+        crossfadeCorr = StartCoroutine(FadeMusic(0f, fadeTime, () => { musicSource.Stop(); musicSource.clip = null; }));
     }
 
     public void SetMusicLoop(bool loop)

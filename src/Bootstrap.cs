@@ -32,10 +32,13 @@ public class Bootstrap : MonoBehaviour
         // добавить CharacterController на корень, если нет
         if (!player.GetComponent<CharacterController>())
         {
+            // The controller replaces the capsule's own collider.
+            Object.DestroyImmediate(player.GetComponent<Collider>());
             var cc = player.AddComponent<CharacterController>();
             // Center and height are set only when the controller is added here; a
-            // CharacterController already on the object keeps its own values.
-            cc.center = new Vector3(0, 0.9f, 0);
+            // CharacterController already on the object keeps its own values. The capsule's
+            // pivot is its middle, so the controller is centred there.
+            cc.center = Vector3.zero;
             cc.height = 1.8f;
         }
 
@@ -205,6 +208,7 @@ public class Bootstrap : MonoBehaviour
             var p = GameObject.CreatePrimitive(PrimitiveType.Cube);
             p.name = n; p.transform.SetParent(arch.transform, false);
             p.transform.localPosition = pos; p.transform.localScale = scale;
+            Object.DestroyImmediate(p.GetComponent<Collider>()); // the arch is scenery; pillars stand in the outer lanes
         }
     }
 }

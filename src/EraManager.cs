@@ -46,10 +46,10 @@ public class EraManager : MonoBehaviour
     void Awake()
     {
         if (eras == null) eras = new EraSO[0];
-        // Если fade group задан — гарантируем, что он скрыт и блокирует raycast
+        // Если fade group задан — гарантируем, что он скрыт и не блокирует raycast
         if (fadeCanvasGroup != null)
         {
-            fadeCanvasGroup.blocksRaycasts = true;
+            fadeCanvasGroup.blocksRaycasts = false;
             fadeCanvasGroup.alpha = 0f;
         }
     }

@@ -204,6 +204,7 @@ public class EraVisualsController : MonoBehaviour
                 waitT += Time.unscaledDeltaTime;
                 yield return null;
             }
+            if (ScreenFader.Instance == null) { activeTransition = null; yield break; }
 
             // финальный блок дожима прозрачности
             if (ScreenFader.Instance.fadeImage != null)
@@ -310,7 +311,9 @@ public class EraVisualsController : MonoBehaviour
         }
 
         // Иначе — просто плавно применяем (старый подход)
-        yield return StartCoroutine(DoApplyEra(era));
+        // The steps run inside this coroutine, so stopping it for a newer era stops them too.
+        var steps = DoApplyEra(era);
+        while (steps.MoveNext()) yield return steps.Current;
         activeTransition = null;
 
     }
@@ -436,9 +439,7 @@ public class EraVisualsController : MonoBehaviour
                 while (t < transitionDuration)
                 {
                     t += Time.deltaTime;
-                    // With duration 0.6 the alpha reaches 0 after 0.3 s, then stays at 0 for the
-                    // rest of the loop.
-                    uiBackgroundCanvasGroup.alpha = 1f - Mathf.Clamp01(t / (transitionDuration * 0.5f));
+                    uiBackgroundCanvasGroup.alpha = 1f - Mathf.Clamp01(t / transitionDuration);
                     yield return null;
                 }
                 uiBackgroundRawImage.texture = era.backgroundTexture;
@@ -446,9 +447,7 @@ public class EraVisualsController : MonoBehaviour
                 while (t < transitionDuration)
                 {
                     t += Time.deltaTime;
-                    // The fade-in starts at 0.5 alpha. With duration 0.6 it reaches 1 after 0.15
-                    // s.
-                    uiBackgroundCanvasGroup.alpha = Mathf.Clamp01(t / (transitionDuration * 0.5f) + 0.5f);
+                    uiBackgroundCanvasGroup.alpha = Mathf.Clamp01(t / transitionDuration);
                     yield return null;
                 }
                 uiBackgroundCanvasGroup.alpha = 1f;

@@ -626,11 +626,13 @@ public class GameController : MonoBehaviour
         string rawAnswer = (qIdx < normAnswers.Count) ? normAnswers[qIdx] : "";
         Debug.Log($"[GameController] TryLoadQuestion qIdx={qIdx} norm='{rawAnswer}'");
 
-        // An empty answer returns false without changing the current answer or counters.
+        // An empty answer is skipped: the next question is loaded in its place, and false means
+        // none is left.
         if (string.IsNullOrEmpty(rawAnswer))
         {
             Debug.LogWarning($"[GameController] Пустой ответ после нормализации. Эра={era.eraName}, вопрос={qIdx}. Пропускаю.");
-            return false;
+            qIndexInEra = qIdx + 1;
+            return TryLoadQuestion(qIndexInEra);
         }
 
         currentAnswer = rawAnswer;
@@ -714,13 +716,11 @@ public class GameController : MonoBehaviour
                 qIndexInEra++;
 
                 // qIndexInEra is already incremented here, so reaching questions.Length means the
-                // last question was just answered.
-                bool eraWillEnd = (era != null && qIndexInEra >= era.questions.Length);
+                // last question was just answered; so does a load that finds only empty answers left.
+                bool eraWillEnd = (era != null && (qIndexInEra >= era.questions.Length || !TryLoadQuestion(qIndexInEra)));
                 string outro = "";
                 if (eraWillEnd)
                     outro = (era != null && !string.IsNullOrWhiteSpace(era.vadimOutro)) ? era.vadimOutro.Trim() : "";
-                else
-                    TryLoadQuestion(qIndexInEra);
 
                 float moveTarget;
                 if (lastCorrectGateIndex >= 0 && lastCorrectGateIndex < gateZPositions.Count)
@@ -1111,6 +1111,12 @@ public class GameController : MonoBehaviour
                 else Debug.LogWarning("[GameController] EraVisualsController not found when advancing era (fallback). Visuals won't update.");
             }
             // --- END APPLY VISUALS ---
+        }
+
+        if (resetLivesOnEraStart)
+        {
+            lives = livesBase;
+            UpdateLivesUI();
         }
 
         PrepareEraAnswersFromCurrentEra();

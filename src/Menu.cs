@@ -4,11 +4,11 @@ using UnityEngine.SceneManagement;
 public class Menu : MonoBehaviour
 {
     /// <summary>
-    /// This field decides which scene loads.
+    /// The scene loaded when LoadScene is given no name.
     /// </summary>
     public string GameSceneName = "MainMenu";
     public void LoadScene(string sceneName)
     {
-        SceneManager.LoadScene(GameSceneName);
+        SceneManager.LoadScene(string.IsNullOrEmpty(sceneName) ? GameSceneName : sceneName);
     }
 }

@@ -48,6 +48,8 @@ public class PrologueController : MonoBehaviour
         if (Input.GetMouseButtonDown(0) || Input.anyKeyDown)
         {
             NextPanel();
+            // the new panel gets the full auto-advance delay
+            if (autoAdvance && isPlaying) { StopAllCoroutines(); StartCoroutine(AutoAdvanceCoroutine()); }
         }
     }
 

@@ -416,9 +416,9 @@ public class PrologueTimelineController : MonoBehaviour
             }
         }
 
-        // 5) If there were no voices, or we don't auto-advance on voices (autoAdvanceOnVoices == false),
-        // wait minDisplayTime here as well (unless forced)
-        if (!hadVoices || !page.autoAdvanceOnVoices)
+        // 5) If the voices played and we don't auto-advance on voices (autoAdvanceOnVoices == false),
+        // wait minDisplayTime here as well (unless forced); without voices step 4 waited it
+        if (hadVoices && !page.autoAdvanceOnVoices)
         {
             float t = 0f;
             while (t < page.minDisplayTime)
@@ -690,8 +690,8 @@ public class PrologueTimelineController : MonoBehaviour
                 {
                     t += Time.unscaledDeltaTime;
                     float frac = Mathf.Clamp01(t / duration);
-                    // e runs from 1 at the start to 0 at the end.
-                    float e = 1f - EaseInCubic(frac);
+                    // e runs from 0 at the start to 1 at the end.
+                    float e = EaseInCubic(frac);
                     rt.localScale = Vector3.Lerp(Vector3.one, Vector3.one * 0.85f, e);
                     cg.alpha = Mathf.Lerp(1f, 0f, frac);
                     rt.anchoredPosition = Vector2.Lerp(startPos, endPos, Mathf.SmoothStep(0f, 1f, frac));

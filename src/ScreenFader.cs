@@ -72,9 +72,12 @@ public class ScreenFader : MonoBehaviour
     {
         // Does nothing without a CanvasGroup, even when fadeImage is set.
         if (fadeCanvasGroup == null) return;
+        if (active != null) { StopCoroutine(active); active = null; }
         fadeCanvasGroup.alpha = 1f;
+        if (fadeCanvas != null) fadeCanvas.enabled = true;
         if (fadeImage != null)
         {
+            fadeImage.gameObject.SetActive(true);
             var c = fadeImage.color; c.a = 1f; fadeImage.color = c;
         }
         fadeCanvasGroup.blocksRaycasts = true;
@@ -84,6 +87,7 @@ public class ScreenFader : MonoBehaviour
     public void SetTransparentInstant()
     {
         if (fadeCanvasGroup == null) return;
+        if (active != null) { StopCoroutine(active); active = null; }
         fadeCanvasGroup.alpha = 0f;
         if (fadeImage != null)
         {
@@ -108,6 +112,8 @@ public class ScreenFader : MonoBehaviour
     private IEnumerator StartFadeCoroutine(bool toOpaque, float duration)
     {
         if (fadeCanvasGroup == null || fadeImage == null) yield break;
+        if (fadeCanvas != null) fadeCanvas.enabled = true;
+        fadeImage.gameObject.SetActive(true);
 
         // Starts from the current alpha, so a fade that replaces an interrupted one continues from
         // where it stopped. It still takes the full duration.

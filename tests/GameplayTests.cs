@@ -166,6 +166,31 @@ public class GameplayTests : GameTest
     }
 
     [Fact]
+    public void QuestionsWhoseAnswerIsEmptyAreSkippedAndTheEraStillEnds()
+    {
+        void StartWithAnswer(int question, string answer)
+        {
+            Driver.Start("Scene01");
+            Find<EraManager>().eras[0].questions[question].answer = answer;
+            Wait(1f);
+            gc = Find<GameController>();
+            runner = Find<PlayerLaneRunner>();
+        }
+
+        StartWithAnswer(0, " -. ");
+        Key(KeyCode.Space);
+        Assert.Equal("Мать городов русских?", Text("Question"));
+        for (int i = 0; i < 4; i++) PassGate(true);
+        Wait(0.5f);
+        Assert.StartsWith("Эра пройдена: Древняя Русь", Text("Line"));
+
+        StartWithAnswer(1, null);
+        for (int i = 0; i < 5; i++) PassGate(true);
+        Wait(0.5f);
+        Assert.StartsWith("Эра пройдена: Древняя Русь", Text("Line"));
+    }
+
+    [Fact]
     public void ErasRunFromIntroToOutroThenTheGameEndsAndAKeyLeavesForThePrologue()
     {
         StartScene01();

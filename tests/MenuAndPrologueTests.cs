@@ -88,14 +88,19 @@ public class MenuAndPrologueTests : GameTest
     }
 
     [Fact]
-    public void GameMenuLoadSceneGoesToItsConfiguredScene()
+    public void GameMenuLoadSceneOpensTheNamedSceneOrElseItsConfiguredOne()
     {
         Driver.Start("Scene01");
         Driver.Frame(Dt);
 
         Find<Menu>().LoadScene("Prologue");
         Driver.Frame(Dt);
+        Assert.Equal("Prologue", Driver.SceneName);
 
+        Driver.Start("Scene01");
+        Driver.Frame(Dt);
+        Find<Menu>().LoadScene("");
+        Driver.Frame(Dt);
         Assert.Equal("MainMenu", Driver.SceneName);
     }
 
@@ -251,6 +256,16 @@ public class MenuAndPrologueTests : GameTest
         Wait(3f); // 0.6 s in + 1 s forced + 0.6 s out
         Assert.Equal(new[] { false, true }, Shown(timeline));
         Assert.False(timeline.GetComponent<AudioSource>().isPlaying);
+    }
+
+    [Fact]
+    public void APageWithoutVoicesStaysItsMinimumTimeOnce()
+    {
+        TimelineScene(false, new Page { minDisplayTime = 1f }, new Page { minDisplayTime = 20f });
+        var timeline = Find<PrologueTimelineController>();
+
+        Wait(2.5f); // 0.6 s in + 1 s shown + 0.6 s out
+        Assert.Equal(new[] { false, true }, Shown(timeline));
     }
 
     static List<Voice> TwoVoices(string name) =>

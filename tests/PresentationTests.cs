@@ -62,6 +62,18 @@ public class PresentationTests : GameTest
         Assert.Equal(ground, visuals.groundRenderer.material.color);
         Assert.Same(era.backgroundSprite, visuals.uiBackgroundImage.sprite);
         Assert.Equal(ambient, RenderSettings.ambientLight);
+
+        // A newer era during a transition wins, even one with fewer steps.
+        var older = ScriptableObject.CreateInstance<EraSO>();
+        older.overrideCamera = true;
+        older.groundMaterial = Driver.CreateMaterial("Older", new Color(0f, 0f, 0f, 1f));
+        var newer = ScriptableObject.CreateInstance<EraSO>();
+        newer.groundMaterial = Driver.CreateMaterial("Newer", new Color(0f, 1f, 0f, 1f));
+        visuals.ApplyEra(older);
+        Wait(0.1f);
+        visuals.ApplyEra(newer);
+        Wait(2f);
+        Assert.Equal(newer.groundMaterial.color, visuals.groundRenderer.material.color);
     }
 
     // ---- Job 9: audio ----
@@ -110,6 +122,16 @@ public class PresentationTests : GameTest
         Wait(0.3f);
         Assert.False(music.isPlaying);
         Assert.Null(music.clip);
+
+        audio.PlayMusic(EraData.Clip("c", 30f), true, 0.2f);
+        Wait(0.5f);
+        audio.StopMusic(1f);
+        Wait(0.1f);
+        audio.PlayMusic(EraData.Clip("d", 30f), true, 0.2f);
+        Wait(1.5f); // past the end of the stop's fade
+        Assert.True(music.isPlaying);
+        Assert.Equal("d", music.clip.name);
+        Near(audio.musicVolume, music.volume);
 
         audio.PlaySFX(EraData.Clip("fx", 0.5f));
         Assert.True(audio.sfxSource.isPlaying);
@@ -186,6 +208,12 @@ public class PresentationTests : GameTest
         Assert.False(fader.fadeImage.gameObject.activeSelf);
         Assert.False(fader.fadeCanvas.enabled);
         Assert.Equal(0f, fader.fadeCanvasGroup.alpha);
+
+        fader.FadeToOpaque(0.2f); // a later fade shows the overlay again
+        Wait(0.3f);
+        Assert.True(fader.fadeImage.gameObject.activeSelf);
+        Assert.True(fader.fadeCanvas.enabled);
+        Assert.Equal(1f, fader.fadeCanvasGroup.alpha);
     }
 
     [Fact]
