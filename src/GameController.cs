@@ -623,19 +623,19 @@ public class GameController : MonoBehaviour
 
         var q = era.questions[qIdx];
 
-        string rawAnswer = (qIdx < normAnswers.Count) ? normAnswers[qIdx] : "";
-        Debug.Log($"[GameController] TryLoadQuestion qIdx={qIdx} norm='{rawAnswer}'");
+        string normAnswer = (qIdx < normAnswers.Count) ? normAnswers[qIdx] : "";
+        Debug.Log($"[GameController] TryLoadQuestion qIdx={qIdx} norm='{normAnswer}'");
 
         // An empty answer is skipped: the next question is loaded in its place, and false means
         // none is left.
-        if (string.IsNullOrEmpty(rawAnswer))
+        if (string.IsNullOrEmpty(normAnswer))
         {
             Debug.LogWarning($"[GameController] Пустой ответ после нормализации. Эра={era.eraName}, вопрос={qIdx}. Пропускаю.");
             qIndexInEra = qIdx + 1;
             return TryLoadQuestion(qIndexInEra);
         }
 
-        currentAnswer = rawAnswer;
+        currentAnswer = normAnswer;
         currentAnswerLen = currentAnswer.Length;
 
         pos = 0;
@@ -836,10 +836,10 @@ public class GameController : MonoBehaviour
             // change nothing.
             if (failsForCurrentQuestion == 1)
             {
-                string hintText1 = (q != null && !string.IsNullOrEmpty(q.hintGeneral))
+                string generalHint = (q != null && !string.IsNullOrEmpty(q.hintGeneral))
                     ? q.hintGeneral
                     : "Подумай: личность/дата/термин из темы.";
-                if (hintText) hintText.text = hintText1;
+                if (hintText) hintText.text = generalHint;
             }
             else if (failsForCurrentQuestion == 2)
             {
@@ -1215,9 +1215,8 @@ public class GameController : MonoBehaviour
 
         EraSO era = CurrentEra();
         string intro = (era != null && !string.IsNullOrWhiteSpace(era.vadimIntro)) ? era.vadimIntro.Trim() : "";
-        // The cast to object skips Unity's overloaded null check, so a destroyed EraSO still reads
-        // eraName here.
-        string eraTitle = ((object)era != null ? era.eraName : null) ?? "Эпоха";
+        // ?. skips Unity's overloaded null check, so a destroyed EraSO still reads eraName here.
+        string eraTitle = era?.eraName ?? "Эпоха";
         string t = $"Начинается эпоха: {eraTitle}";
         if (!string.IsNullOrEmpty(intro)) t += "\n\n" + intro;
         t += "\n(Нажмите любую клавишу, чтобы начать)";
