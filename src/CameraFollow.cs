@@ -72,11 +72,10 @@ public class CameraFollow : MonoBehaviour
 
         if (lockRotation)
         {
-            // This local shadows the target field for the rest of the block.
-            Quaternion target = Quaternion.Euler(fixedEulerAngles);
+            Quaternion targetRot = Quaternion.Euler(fixedEulerAngles);
             // Lerp factor scales with deltaTime. A factor of 8 at 60 fps closes about 13% of the
             // angle per frame.
-            transform.rotation = Quaternion.Lerp(transform.rotation, target, rotationLerp * Time.deltaTime);
+            transform.rotation = Quaternion.Lerp(transform.rotation, targetRot, rotationLerp * Time.deltaTime);
         }
         else if (lookAt && target != null)
         {

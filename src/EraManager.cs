@@ -134,7 +134,7 @@ public class EraManager : MonoBehaviour
     }
 
     // Внутренняя корутина перехода: опциональный fade, телепорт, задержка, событие
-    System.Collections.IEnumerator TransitionToEra(int eraIdx)
+    IEnumerator TransitionToEra(int eraIdx)
     {
         // Если есть CanvasGroup, делаем fade-out -> start era -> fade-in
         if (fadeCanvasGroup != null && transitionDuration > 0f)

@@ -13,11 +13,11 @@ public class SwipeLaneInput : MonoBehaviour
     void Update()
     {
         // клавиатура
-        int dim = 0;
-        if (Input.GetKeyDown(KeyCode.LeftArrow) || Input.GetKeyDown(KeyCode.A)) dim = -1;
+        int dir = 0;
+        if (Input.GetKeyDown(KeyCode.LeftArrow) || Input.GetKeyDown(KeyCode.A)) dir = -1;
         // If left and right are pressed in the same frame, right wins.
-        if (Input.GetKeyDown(KeyCode.RightArrow) || Input.GetKeyDown(KeyCode.D)) dim = 1;
-        if (dim != 0) OnDeltaLane?.Invoke(dim);
+        if (Input.GetKeyDown(KeyCode.RightArrow) || Input.GetKeyDown(KeyCode.D)) dir = 1;
+        if (dir != 0) OnDeltaLane?.Invoke(dir);
 
         // мышь/тач свайп (простой порог)
         if (Input.GetMouseButtonDown(0)) { start = Input.mousePosition; swiping = true; }
